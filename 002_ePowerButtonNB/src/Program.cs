@@ -16,7 +16,7 @@ namespace ePowerButton_NB
     /// </summary>
     public class App : Application, System.Windows.Markup.IComponentConnector
     {
-        private enum ACTIONSTATE
+        internal enum ACTIONSTATE
         {
             None,
             Lock,
@@ -49,7 +49,6 @@ namespace ePowerButton_NB
             else
             {
                 String prod_name = "Alririo";
-                String window_name = " Power Button";
                 RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\OEM\Quick Access");
                 if (reg_key != null)
                 {
@@ -78,34 +77,7 @@ namespace ePowerButton_NB
                 {
                     if (args.Length > 0)
                     {
-                        bool modernstandby = false;
-                        if (TsDotNetLib.Registry.ValueExistsLM(@"SOFTWARE\OEM\Quick Access", "ModernStandby") &&
-                            TsDotNetLib.Registry.CheckLM(@"SOFTWARE\OEM\Quick Access", "ModernStandby") == 1)
-                        {
-                            modernstandby = true;
-                        }
-
-                        if (args[0] == "1" && !modernstandby)
-                            System.Windows.Forms.Application.SetSuspendState(System.Windows.Forms.PowerState.Suspend, true, false);
-                        else if (args[0] == "2")
-                            System.Windows.Forms.Application.SetSuspendState(System.Windows.Forms.PowerState.Hibernate, true, false);
-                        else if (args[0] == "3")
-                        {
-                            if (DoShutdownAndUpdate() == true)
-                            {
-                                Win32Methods.DoExitWin(Win32Methods.EWX_SHUTDOWN);
-                            }
-                            else
-                            {
-                                Win32Methods.DoExitWin(Win32Methods.EWX_SHUTDOWN | Win32Methods.EWX_HYBRID_SHUTDOWN);
-                            }
-                        }
-                        else if (args[0] == "4" || (args[0] == "1") && modernstandby)
-                        {
-                            //turn off display.
-                            bool isStandby = true;
-                            SendMessage(-1, WM_SYSCOMMAND, SC_MONITORPOWER, isStandby ? 2 : -1);
-                        }
+                        RunCommand(args[0]);
                         if (args[0] == "-s")
                         {
                             apprun_check(args[0]);
@@ -118,6 +90,41 @@ namespace ePowerButton_NB
                         return;
                     }
                 }
+            }
+        }
+
+        internal static String window_name = " Power Button";
+
+        // Runs a command-line action: 1 sleep, 2 hibernate, 3 shut down, 4 display off.
+        internal static void RunCommand(string command)
+        {
+            bool modernstandby = false;
+            if (TsDotNetLib.Registry.ValueExistsLM(@"SOFTWARE\OEM\Quick Access", "ModernStandby") &&
+                TsDotNetLib.Registry.CheckLM(@"SOFTWARE\OEM\Quick Access", "ModernStandby") == 1)
+            {
+                modernstandby = true;
+            }
+
+            if (command == "1" && !modernstandby)
+                System.Windows.Forms.Application.SetSuspendState(System.Windows.Forms.PowerState.Suspend, true, false);
+            else if (command == "2")
+                System.Windows.Forms.Application.SetSuspendState(System.Windows.Forms.PowerState.Hibernate, true, false);
+            else if (command == "3")
+            {
+                if (DoShutdownAndUpdate() == true)
+                {
+                    Win32Methods.DoExitWin(Win32Methods.EWX_SHUTDOWN);
+                }
+                else
+                {
+                    Win32Methods.DoExitWin(Win32Methods.EWX_SHUTDOWN | Win32Methods.EWX_HYBRID_SHUTDOWN);
+                }
+            }
+            else if (command == "4" || (command == "1") && modernstandby)
+            {
+                //turn off display.
+                bool isStandby = true;
+                SendMessage(-1, WM_SYSCOMMAND, SC_MONITORPOWER, isStandby ? 2 : -1);
             }
         }
 

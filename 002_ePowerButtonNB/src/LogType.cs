@@ -1,0 +1,9 @@
+namespace ePowerButton_NB
+{
+    public enum LogType
+    {
+        Info,
+        Warning,
+        Error
+    }
+}
