@@ -72,6 +72,15 @@ namespace DarkMode
             information_border.textblock_darkmode.Inlines.Add(beforeRun);
             information_border.textblock_darkmode.Inlines.Add(hyperlink);
             information_border.textblock_darkmode.Inlines.Add(afterRun);
+
+            _radioBtn = _host.CreateQaStyleToggleSwitchButton();
+            _radioBtn.IsChecked = Convert.ToInt32(Registry.CheckU(Registry.user_sid, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Themes\Personalize", "AppsUseLightTheme")) == 0
+                && Convert.ToInt32(Registry.CheckU(Registry.user_sid, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Themes\Personalize", "SystemUsesLightTheme")) == 0;
+            _radioBtn.ToggleSwitchButtonChange += radioBtn_RadioChanged;
+            _host.SetPluginControllerUI(_pluginID, _radioBtn);
+
+            txbKeyPath = new string[] { uwp_keypath, win32_keypath };
+            GetRegistryKey();
             return 0;
         }
         private void RequestNavigateHandler(object sender, RequestNavigateEventArgs e)
@@ -81,6 +90,7 @@ namespace DarkMode
 
         public int Release()
         {
+            keychange_win32?.Stop();
             return 0;
         }
 
