@@ -258,7 +258,7 @@ namespace SystemUsage
                 }
 
                 cline_stream.Close();
-
+                _host.StopLoadingAnimation(_pluginID);
             }
             catch (System.Exception ec)
             {
