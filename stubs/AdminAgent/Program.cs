@@ -59,11 +59,13 @@ namespace AdminAgent
                     byte[] reply = pipeName == AdminAgentPipeName ? AgentCommand(command, data) : ServiceCommand(command, data);
                     if (reply != null)
                     {
-                        BinaryWriter writer = new BinaryWriter(pipe);
+                        // The whole packet goes out in one write, as the plug-ins read each reply with one Read.
+                        MemoryStream packet = new MemoryStream();
+                        BinaryWriter writer = new BinaryWriter(packet);
                         writer.Write(command);
                         writer.Write(reply.Length);
                         writer.Write(reply);
-                        writer.Flush();
+                        pipe.Write(packet.ToArray(), 0, (int)packet.Length);
                     }
                     // Waits for the client to hang up, so that it has read the whole reply.
                     while (pipe.ReadByte() != -1)
