@@ -1,8 +1,10 @@
 /*
  * Stand-in for the RegistryMonitor library, which is not shipped here. Each watcher subscribes to a
- * WMI registry event (RegistryKeyChangeEvent or RegistryValueChangeEvent) for the given hive and
- * key paths, and raises its event with the fields WMI reports. Key paths are passed as WQL string
- * contents, that is with each backslash doubled, as the callers write them.
+ * WMI registry event for the given hive and key paths, and raises its event with the fields WMI
+ * reports. RegistryKeyChange uses RegistryTreeChangeEvent, so a change anywhere under a watched key
+ * is reported, with KeyPath set to that watched key (the event's RootPath); RegistryValueChange uses
+ * RegistryValueChangeEvent. Key paths are passed as WQL string contents, that is with each backslash
+ * doubled, as the callers write them.
  */
 using System;
 using System.Collections.Generic;
@@ -56,7 +58,7 @@ namespace RegistryMonitor
         public event EventHandler<RegistryKeyChangedEventArgs> RegistryKeyChanged;
 
         public RegistryKeyChange(string hive, List<string> keyPaths)
-            : base("RegistryKeyChangeEvent", "Hive='" + hive + "' AND " + AnyOf("KeyPath", keyPaths))
+            : base("RegistryTreeChangeEvent", "Hive='" + hive + "' AND " + AnyOf("RootPath", keyPaths))
         {
         }
 
@@ -68,7 +70,7 @@ namespace RegistryMonitor
                 {
                     TIME_CREATED = (ulong)e["TIME_CREATED"],
                     Hive = (string)e["Hive"],
-                    KeyPath = (string)e["KeyPath"]
+                    KeyPath = (string)e["RootPath"]
                 }
             });
         }
