@@ -112,6 +112,7 @@ namespace BluelightShield
 
         private async void radioBtn_RadioChanged(object sender, RoutedEventArgs e)
         {
+            NamedPipeClientStream agentClient = null;
             try
             {
                 string status = ((ToggleSwitchButton)sender).IsChecked ? "On" : "Off";
@@ -139,8 +140,8 @@ namespace BluelightShield
                 _host.StartLoadingAnimation(_pluginID);
 
                 //connec to QuickAccess Admin Agent
-                NamedPipeClientStream agentClient = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
-                agentClient.Connect();
+                agentClient = new NamedPipeClientStream(".", _host.AdminAgentPipeName, PipeDirection.InOut);
+                agentClient.Connect(3000);
 
                 //get feature reg 
                 uint data = GenerateFeatureState();
@@ -160,6 +161,8 @@ namespace BluelightShield
             }
             catch (Exception ex)
             {
+                agentClient?.Close();
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.FileAndEventLog, System.Reflection.MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
