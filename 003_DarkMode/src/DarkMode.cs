@@ -136,6 +136,8 @@ namespace DarkMode
 
             catch (Exception ex)
             {
+                _radioBtn.IsChecked = !_radioBtn.IsChecked;
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
@@ -230,8 +232,10 @@ namespace DarkMode
 
                 for (int j = 0; j < hk_users_subkeys.Length; j++)
                 {
-                    if (Microsoft.Win32.Registry.Users.OpenSubKey(hk_users_subkeys[j] + "\\\\" + txbKeyPath[0]) != null)
+                    Microsoft.Win32.RegistryKey userKey = Microsoft.Win32.Registry.Users.OpenSubKey(hk_users_subkeys[j] + "\\\\" + txbKeyPath[0]);
+                    if (userKey != null)
                     {
+                        userKey.Close();
 
                         for (int i = 0; i < txbKeyPath.Length; i++)
                         {
@@ -251,6 +255,7 @@ namespace DarkMode
         {
             try
             {
+                keychange_win32?.Stop();
                 keychange_win32 = new RegistryKeyChange("HKEY_USERS", keypath);
                 keychange_win32.RegistryKeyChanged += new EventHandler<RegistryKeyChangedEventArgs>(keychange_RegistryKeyChanged_win32);
                 keychange_win32.Start();
