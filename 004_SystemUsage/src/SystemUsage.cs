@@ -129,7 +129,7 @@ namespace SystemUsage
                         "treadstone_qa_service",
                         System.IO.Pipes.PipeDirection.InOut);
 
-                cline_stream.Connect();
+                cline_stream.Connect(3000);
 
                 Int64 intput = 0;
                 intput = 7 | ((_radioBtn.IsChecked ? 2 : 0) << 16);
@@ -157,6 +157,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
 
@@ -172,7 +173,7 @@ namespace SystemUsage
                         "treadstone_qa_service",
                         System.IO.Pipes.PipeDirection.InOut);
 
-                cline_stream.Connect();
+                cline_stream.Connect(3000);
 
                 Int64 intput = 0;
 
@@ -205,18 +206,19 @@ namespace SystemUsage
         }
         private async void Combox_DropDownChange(object sender, EventArgs e)
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             try
             {
                 byte mode = 0;
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                System.IO.Pipes.NamedPipeClientStream cline_stream =
+                cline_stream =
                     new System.IO.Pipes.NamedPipeClientStream(
                         ".",
                         "treadstone_qa_service",
                         System.IO.Pipes.PipeDirection.InOut);
 
-                cline_stream.Connect();
+                cline_stream.Connect(3000);
 
                 Int64 intput = 0;
                 // use combox tag instead of combox Item
@@ -262,6 +264,8 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
@@ -317,7 +321,7 @@ namespace SystemUsage
                     {
                         System.IO.Pipes.NamedPipeClientStream cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect();
+                        cline_stream.Connect(3000);
 
                         int intput = 0;
                         intput = 519;
@@ -352,6 +356,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
 
@@ -369,7 +374,7 @@ namespace SystemUsage
                     {
                         System.IO.Pipes.NamedPipeClientStream cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect();
+                        cline_stream.Connect(3000);
 
                         int intput = 0;
                         intput = 519;
@@ -405,11 +410,15 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                _host.StopLoadingAnimation(_pluginID);
+                _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
+                _host.ShowErrInfoUI(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
         private async void GetFanStatus()
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             try
             {
                 int nError = 0;
@@ -419,9 +428,9 @@ namespace SystemUsage
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        System.IO.Pipes.NamedPipeClientStream cline_stream =
+                        cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect();
+                        cline_stream.Connect(3000);
 
                         int intput = 0;
                         intput = 7;
@@ -491,6 +500,8 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
@@ -507,7 +518,7 @@ namespace SystemUsage
                     {
                         System.IO.Pipes.NamedPipeClientStream cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect();
+                        cline_stream.Connect(3000);
 
                         int intput = 0;
                         intput = 7;
@@ -577,6 +588,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
@@ -685,6 +697,11 @@ namespace SystemUsage
             switch (nSwitchFanTableCapability)
             {
                 case 1:
+                    strTitle = _host.GetStringByKey("MUI_SystemUsage_Two_Note");
+                    strDescription = string.Format("{0}\n\n- {1}\n{2}\n\n- {3}\n", strTitle,
+                                                            strNormalMode, strNormalModeNote,
+                                                            COOLBOOST_MODE);
+                    break;
                 case 2:
                     strTitle = _host.GetStringByKey("MUI_SystemUsage_Two_Note");
                     strDescription = string.Format("{0}\n\n- {1}\n{2}\n\n- {3}\n{4}\n", strTitle,
