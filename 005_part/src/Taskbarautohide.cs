@@ -88,7 +88,7 @@ Taskbarautohide
                 _pluginID = pluginID;
                 _radioBtn = _host.CreateQaStyleToggleSwitchButton();
                 AppBarStates currentState = GetTaskbarState();
-                if (currentState == AppBarStates.AutoHide)
+                if ((currentState & AppBarStates.AutoHide) == AppBarStates.AutoHide)
                 {
                     _radioBtn.IsChecked = true;
                 }
@@ -136,7 +136,7 @@ Taskbarautohide
                 if (check)
                 {
                     AppBarStates currentState = GetTaskbarState();
-                    if (currentState == AppBarStates.AutoHide)
+                    if ((currentState & AppBarStates.AutoHide) == AppBarStates.AutoHide)
                     {
                         _radioBtn.IsChecked = true;
                     }
@@ -150,7 +150,7 @@ Taskbarautohide
                     _radioBtn.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() =>
                     {
                         AppBarStates currentState = GetTaskbarState();
-                        if (currentState == AppBarStates.AutoHide)
+                        if ((currentState & AppBarStates.AutoHide) == AppBarStates.AutoHide)
                         {
                             _radioBtn.IsChecked = true;
                         }
@@ -261,7 +261,7 @@ Taskbarautohide
         {
             APPBARDATA abd = new APPBARDATA();
             abd.cbSize = (uint)Marshal.SizeOf(abd);
-            abd.hWnd = FindWindow("System_TrayWnd", null);
+            abd.hWnd = FindWindow("Shell_TrayWnd", null);
             uint state = SHAppBarMessage((uint)AppBarMessages.GetState, ref abd);
             return (AppBarStates)state;
         }
@@ -323,7 +323,7 @@ Taskbarautohide
             {
                 APPBARDATA abd = new APPBARDATA();
                 abd.cbSize = (uint)Marshal.SizeOf(abd);
-                abd.hWnd = FindWindow("System_TrayWnd", null);
+                abd.hWnd = FindWindow("Shell_TrayWnd", null);
                 abd.lParam = (int)option;
                 SHAppBarMessage((uint)AppBarMessages.SetState, ref abd);
             }
@@ -336,7 +336,7 @@ Taskbarautohide
         {
             APPBARDATA abd = new APPBARDATA();
             abd.cbSize = (uint)Marshal.SizeOf(abd);
-            abd.hWnd = FindWindow("System_TrayWnd", null);
+            abd.hWnd = FindWindow("Shell_TrayWnd", null);
             uint state = SHAppBarMessage((uint)AppBarMessages.GetState, ref abd);
             return (AppBarStates)state;
         }
