@@ -141,17 +141,28 @@ namespace SwitchLock
                     }
 
                     NamedPipeClientStream pipe = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                    pipe.Connect();
-                    IPCMethods.SendCommandByNamedPipe(pipe, QAS_DRV_CFG_GUID, subcmd);
-                    pipe.WaitForPipeDrain();
-                    byte[] buffer = new byte[6];
+                    try
+                    {
+                        pipe.Connect(3000);
+                        IPCMethods.SendCommandByNamedPipe(pipe, QAS_DRV_CFG_GUID, subcmd);
+                        pipe.WaitForPipeDrain();
+                        byte[] buffer = new byte[6];
 
-                    pipe.Read(buffer, 0, buffer.Length);
-                    bool setDrvCfgResult = Convert.ToBoolean(buffer[5]);
-                    pipe.Close();
-
-                    sync_thread.ReleaseMutex();
-                    return setDrvCfgResult;
+                        pipe.Read(buffer, 0, buffer.Length);
+                        bool setDrvCfgResult = Convert.ToBoolean(buffer[5]);
+                        return setDrvCfgResult;
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
+                        return false;
+                    }
+                    finally
+                    {
+                        pipe.Close();
+                        sync_thread.ReleaseMutex();
+                        sync_thread.Dispose();
+                    }
                 });
 
                 if (!result)
@@ -160,12 +171,12 @@ namespace SwitchLock
                     _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                     _host.ShowErrInfoUI(_pluginID);
                 }
-                else
+                else if (_isShowWindowEnabled)
                 {
                     try
                     {
                         NamedPipeClientStream pipe = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                        pipe.Connect();
+                        pipe.Connect(3000);
                         if (_radioBtn.IsChecked == true)
                         {
                             IPCMethods.SendCommandByNamedPipe(pipe, QAS_RUNCMD_HELPER_V2, @"Plugins\SwitchLock\SwitchLockWindow.exe", 0x71L, "-msg check");
@@ -184,6 +195,7 @@ namespace SwitchLock
             }
             catch (Exception ex)
             {
+                _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
@@ -258,17 +270,28 @@ namespace SwitchLock
                 }
 
                 NamedPipeClientStream pipe = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
-                pipe.Connect();
-                IPCMethods.SendCommandByNamedPipe(pipe, QAS_DRV_CFG_GUID, (int)0x04);
-                pipe.WaitForPipeDrain();
-                byte[] buff = new byte[19];
+                try
+                {
+                    pipe.Connect(3000);
+                    IPCMethods.SendCommandByNamedPipe(pipe, QAS_DRV_CFG_GUID, (int)0x04);
+                    pipe.WaitForPipeDrain();
+                    byte[] buff = new byte[19];
 
-                pipe.Read(buff, 0, buff.Length);
-                pipe.Close();
-                result.IsSuccess = Convert.ToBoolean(buff[5]);
-                result.IsPwdSet = Convert.ToBoolean(buff[10]);
-                result.SecurityStatus = BitConverter.ToUInt32(buff, 15);
-                sync_thread.ReleaseMutex();
+                    pipe.Read(buff, 0, buff.Length);
+                    result.IsSuccess = Convert.ToBoolean(buff[5]);
+                    result.IsPwdSet = Convert.ToBoolean(buff[10]);
+                    result.SecurityStatus = BitConverter.ToUInt32(buff, 15);
+                }
+                catch (Exception ex)
+                {
+                    Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
+                }
+                finally
+                {
+                    pipe.Close();
+                    sync_thread.ReleaseMutex();
+                    sync_thread.Dispose();
+                }
                 return result;
             });
 
