@@ -242,6 +242,10 @@ namespace ePowerButton_NB
                 {
                     return false;
                 }
+                finally
+                {
+                    key.Close();
+                }
             }
             return false;
         }

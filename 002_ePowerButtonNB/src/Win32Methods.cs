@@ -43,6 +43,8 @@ namespace ePowerButton_NB
         public static extern int GetDeviceCaps(IntPtr hdc, int Index);
         [DllImport("user32.dll")]
         public static extern IntPtr GetDC(IntPtr Hwnd);        
+        [DllImport("user32.dll")]
+        public static extern int ReleaseDC(IntPtr Hwnd, IntPtr hdc);
         [DllImport("shell32.dll")]
         public static extern int ShellExecute(IntPtr hwnd, string lpszOp, string lpszFile, string lpszParams, string lpszDir, int FsShowCmd);
         [DllImport("user32.dll")]
@@ -57,6 +59,8 @@ namespace ePowerButton_NB
         internal static extern bool AdjustTokenPrivileges(IntPtr htok, bool disall, ref TokPriv1Luid newst, int len, IntPtr prev, IntPtr relen);
         [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool ExitWindowsEx(int flg, int rea);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(IntPtr handle);
 
         public static double GetDpiX
         {
@@ -67,7 +71,9 @@ namespace ePowerButton_NB
                 // so the result is the screen's pixels per logical inch.
                 hdc = Win32Methods.GetDC(hdc);
                 // The int from GetDeviceCaps widens to double, e.g. 96 at 100% display scaling.
-                return Win32Methods.GetDeviceCaps(hdc, LOGPIXELSX);
+                int dpi = Win32Methods.GetDeviceCaps(hdc, LOGPIXELSX);
+                Win32Methods.ReleaseDC(IntPtr.Zero, hdc);
+                return dpi;
             }
         }
         public static  double GetDpiY
@@ -76,7 +82,9 @@ namespace ePowerButton_NB
             {
                 IntPtr hdc = IntPtr.Zero;
                 hdc = Win32Methods.GetDC(hdc);
-                return Win32Methods.GetDeviceCaps(hdc, LOGPIXELSY);
+                int dpi = Win32Methods.GetDeviceCaps(hdc, LOGPIXELSY);
+                Win32Methods.ReleaseDC(IntPtr.Zero, hdc);
+                return dpi;
             }
         }
         public static void DoExitWin(int flg)
@@ -94,6 +102,7 @@ namespace ePowerButton_NB
             // above.
             LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tkp.Luid);
             AdjustTokenPrivileges(htok, false, ref tkp, 0, IntPtr.Zero, IntPtr.Zero);
+            CloseHandle(htok);
             // Reason code 0 is passed and the flags pick the action, e.g. EWX_SHUTDOWN |
             // EWX_HYBRID_SHUTDOWN gives 0x00400001, a shutdown prepared for fast startup.
             ExitWindowsEx(flg, 0);
