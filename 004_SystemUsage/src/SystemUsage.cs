@@ -113,6 +113,7 @@ namespace SystemUsage
 
         private async void radioBtn_RadioChanged(object sender, RoutedEventArgs e)
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             
             try
             {
@@ -123,7 +124,7 @@ namespace SystemUsage
 
                 _host.StartLoadingAnimation(_pluginID);
 
-                System.IO.Pipes.NamedPipeClientStream cline_stream =
+                cline_stream =
                     new System.IO.Pipes.NamedPipeClientStream(
                         ".",
                         "treadstone_qa_service",
@@ -157,6 +158,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
@@ -165,9 +167,10 @@ namespace SystemUsage
 
         private async void Combox_SelectedIndexChanged(object sender, SelectionChangedEventArgs EventArgs)
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             try
             {
-                System.IO.Pipes.NamedPipeClientStream cline_stream =
+                cline_stream =
                     new System.IO.Pipes.NamedPipeClientStream(
                         ".",
                         "treadstone_qa_service",
@@ -201,6 +204,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
@@ -311,6 +315,7 @@ namespace SystemUsage
         }
         private async void InitialUIState()
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             try
             {
                 _host.HideErrInfoUI(_pluginID);
@@ -319,7 +324,7 @@ namespace SystemUsage
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        System.IO.Pipes.NamedPipeClientStream cline_stream =
+                        cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
                         cline_stream.Connect(3000);
 
@@ -356,6 +361,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
@@ -364,6 +370,7 @@ namespace SystemUsage
 
         private async void InitialComBoxStatus()
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             try
             {
                 _host.HideErrInfoUI(_pluginID);
@@ -372,7 +379,7 @@ namespace SystemUsage
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        System.IO.Pipes.NamedPipeClientStream cline_stream =
+                        cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
                         cline_stream.Connect(3000);
 
@@ -410,6 +417,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                 _host.ShowErrInfoUI(_pluginID);
@@ -507,6 +515,7 @@ namespace SystemUsage
         }
         private async void GetFanStatus_1()
         {
+            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
             try
             {
                 int nError = 0;
@@ -516,7 +525,7 @@ namespace SystemUsage
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        System.IO.Pipes.NamedPipeClientStream cline_stream =
+                        cline_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
                         cline_stream.Connect(3000);
 
@@ -588,6 +597,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
+                cline_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
