@@ -137,6 +137,7 @@ namespace SwitchLock
                     if (!sync_thread.WaitOne(30000))
                     {
                         Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "Waiting for mutex timeout expired.(ID:cRAod)");
+                        sync_thread.Dispose();
                         return false;
                     }
 
@@ -265,6 +266,7 @@ namespace SwitchLock
                 if (!sync_thread.WaitOne(30000))
                 {
                     Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "Waiting for mutex timeout expired.(ID:P10Zz)");
+                    sync_thread.Dispose();
                     result.IsSuccess = false;
                     return result;
                 }
