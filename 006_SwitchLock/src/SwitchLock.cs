@@ -174,9 +174,10 @@ namespace SwitchLock
                 }
                 else if (_isShowWindowEnabled)
                 {
+                    NamedPipeClientStream pipe = null;
                     try
                     {
-                        NamedPipeClientStream pipe = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
+                        pipe = new NamedPipeClientStream(".", "treadstone_qa_service", PipeDirection.InOut);
                         pipe.Connect(3000);
                         if (_radioBtn.IsChecked == true)
                         {
@@ -188,7 +189,7 @@ namespace SwitchLock
                         }
                         pipe.Close();
                     }
-                    catch (Exception) { }
+                    catch (Exception) { pipe?.Close(); }
 
                 }
 
