@@ -12,16 +12,9 @@ using System.Windows.Automation;
 using System.Runtime.InteropServices;
 using Rectangle = System.Drawing.Rectangle;
 
-namespace 
-
-Taskbarautohide
-
+namespace Taskbarautohide
 {
-    public class 
-
-Taskbarautohide
-
- : IPlugin
+    public class Taskbarautohide : IPlugin
     {
         #region Private fields
         private QuickAccess.IQuickAccess _host = null;
@@ -105,7 +98,7 @@ Taskbarautohide
             }
             catch (Exception ex)
             {
-                Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name.ToString(), "An error occurred: " + ex.Message);
+                Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
             return 0;
         }
@@ -132,8 +125,7 @@ Taskbarautohide
         {
             if (msg == 32780)
             {
-                bool check = _radioBtn.Dispatcher.CheckAccess();
-                if (check)
+                if (_radioBtn.Dispatcher.CheckAccess())
                 {
                     AppBarStates currentState = GetTaskbarState();
                     if ((currentState & AppBarStates.AutoHide) == AppBarStates.AutoHide)
@@ -187,20 +179,20 @@ Taskbarautohide
 
                 if (radioBtn.IsChecked)
                 {
-                    Taskbarfunc ha = new Taskbarfunc();
-                    ha.SetTaskbarState(Taskbarfunc.AppBarStates.AutoHide);
+                    Taskbarfunc taskbar = new Taskbarfunc();
+                    taskbar.SetTaskbarState(Taskbarfunc.AppBarStates.AutoHide);
                 }
                 else
                 {
-                    Taskbarfunc ha = new Taskbarfunc();
-                    ha.SetTaskbarState(Taskbarfunc.AppBarStates.AlwaysOnTop);
+                    Taskbarfunc taskbar = new Taskbarfunc();
+                    taskbar.SetTaskbarState(Taskbarfunc.AppBarStates.AlwaysOnTop);
                 }
                 // Reset "Loading" animation.
                 _host.StopLoadingAnimation(_pluginID);
             }
             catch (Exception ex)
             {
-                Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name.ToString(), "An error occurred: " + ex.Message);
+                Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
         /// <summary>
@@ -329,7 +321,7 @@ Taskbarautohide
             }
             catch (Exception ex)
             {
-                Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name.ToString(), "An error occurred: " + ex.Message);
+                Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ex.Message);
             }
         }
         public static AppBarStates GetTaskbarState()
