@@ -24,7 +24,7 @@ namespace SystemUsage
 
         protected const string QUICKACCESS_REG_PATH = @"SOFTWARE\OEM\Quick Access";
         protected const string SystemUsage_REG_VALUE = "SystemUsage";
-        private const string REG_VALU_PLATFORM = "Platform";
+        private const string REG_VALUE_PLATFORM = "Platform";
         private const string NORMAL_MODE = "Normal mode"; 
         private const string COOLBOOST_MODE = "CoolBoost Mode"; 
         private const string SILENT_MODE = "Silence mode"; 
@@ -113,7 +113,7 @@ namespace SystemUsage
 
         private async void radioBtn_RadioChanged(object sender, RoutedEventArgs e)
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             
             try
             {
@@ -124,24 +124,23 @@ namespace SystemUsage
 
                 _host.StartLoadingAnimation(_pluginID);
 
-                cline_stream =
+                client_stream =
                     new System.IO.Pipes.NamedPipeClientStream(
                         ".",
                         "treadstone_qa_service",
                         System.IO.Pipes.PipeDirection.InOut);
 
-                cline_stream.Connect(3000);
+                client_stream.Connect(3000);
 
-                Int64 intput = 0;
-                intput = 7 | ((_radioBtn.IsChecked ? 2 : 0) << 16);
+                Int64 input = 7 | ((_radioBtn.IsChecked ? 2 : 0) << 16);
 
                 int nError = await Task.Run(() => {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 8, intput);
+                    IPCMethods.SendCommandByNamedPipe(client_stream, 8, input);
 
-                    cline_stream.WaitForPipeDrain();
+                    client_stream.WaitForPipeDrain();
 
                     byte[] buffer = new byte[5 + sizeof(Int32)];
-                    cline_stream.Read(buffer, 0, buffer.Length);
+                    client_stream.Read(buffer, 0, buffer.Length);
                     Thread.Sleep(1000);
 
                     return BitConverter.ToInt32(buffer, 5);
@@ -153,12 +152,12 @@ namespace SystemUsage
                     _host.ShowErrInfoUI(_pluginID);
                 }
  
-                cline_stream.Close();
+                client_stream.Close();
                 _host.StopLoadingAnimation(_pluginID);
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
@@ -167,26 +166,26 @@ namespace SystemUsage
 
         private async void Combox_SelectedIndexChanged(object sender, SelectionChangedEventArgs EventArgs)
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             try
             {
-                cline_stream =
+                client_stream =
                     new System.IO.Pipes.NamedPipeClientStream(
                         ".",
                         "treadstone_qa_service",
                         System.IO.Pipes.PipeDirection.InOut);
 
-                cline_stream.Connect(3000);
+                client_stream.Connect(3000);
 
-                Int64 intput = 0;
+                Int64 input = 0;
 
                 int nError = await Task.Run(() => {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 8, intput);
+                    IPCMethods.SendCommandByNamedPipe(client_stream, 8, input);
 
-                    cline_stream.WaitForPipeDrain();
+                    client_stream.WaitForPipeDrain();
 
                     byte[] buffer = new byte[5 + sizeof(Int32)];
-                    cline_stream.Read(buffer, 0, buffer.Length);
+                    client_stream.Read(buffer, 0, buffer.Length);
                     Thread.Sleep(1000);
 
                     return BitConverter.ToInt32(buffer, 5);
@@ -198,33 +197,33 @@ namespace SystemUsage
                     _host.ShowErrInfoUI(_pluginID);
                 }
 
-                cline_stream.Close();
+                client_stream.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
         private async void Combox_DropDownChange(object sender, EventArgs e)
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             try
             {
                 byte mode = 0;
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                cline_stream =
+                client_stream =
                     new System.IO.Pipes.NamedPipeClientStream(
                         ".",
                         "treadstone_qa_service",
                         System.IO.Pipes.PipeDirection.InOut);
 
-                cline_stream.Connect(3000);
+                client_stream.Connect(3000);
 
-                Int64 intput = 0;
+                Int64 input = 0;
                 // use combox tag instead of combox Item
                 // maybe easy to prevent language change error.
 
@@ -243,15 +242,15 @@ namespace SystemUsage
                         mode = 3;
                         break;
                 }
-                intput = 7 | mode << 16; 
+                input = 7 | mode << 16; 
 
                 int nError = await Task.Run(() => {
-                    IPCMethods.SendCommandByNamedPipe(cline_stream, 8, intput);
+                    IPCMethods.SendCommandByNamedPipe(client_stream, 8, input);
 
-                    cline_stream.WaitForPipeDrain();
+                    client_stream.WaitForPipeDrain();
 
                     byte[] buffer = new byte[5 + sizeof(Int32)];
-                    cline_stream.Read(buffer, 0, buffer.Length);
+                    client_stream.Read(buffer, 0, buffer.Length);
                     Thread.Sleep(1000);
 
                     return BitConverter.ToInt32(buffer, 5);
@@ -263,12 +262,12 @@ namespace SystemUsage
                     _host.ShowErrInfoUI(_pluginID);
                 }
 
-                cline_stream.Close();
+                client_stream.Close();
                 _host.StopLoadingAnimation(_pluginID);
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
@@ -315,37 +314,34 @@ namespace SystemUsage
         }
         private async void InitialUIState()
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             try
             {
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != 1 )
+                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, 0) != 1 )
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        cline_stream =
+                        client_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect(3000);
+                        client_stream.Connect(3000);
 
-                        int intput = 0;
-                        intput = 519;
-                        long lVal = 0;
+                        int input = 519;
 
                         long lstatus = await Task.Run(() => {
-                            IPCMethods.SendCommandByNamedPipe(cline_stream, 9, intput);
+                            IPCMethods.SendCommandByNamedPipe(client_stream, 9, input);
 
-                            cline_stream.WaitForPipeDrain();
+                            client_stream.WaitForPipeDrain();
 
                             byte[] buffer = new byte[5 + sizeof(Int64)];
-                            cline_stream.Read(buffer, 0, buffer.Length);
+                            client_stream.Read(buffer, 0, buffer.Length);
 
                             return BitConverter.ToInt64(buffer, 5);
                         });
-                        lVal = lstatus;
-                        if ((lVal & 0xFF) == 0)
+                        if ((lstatus & 0xFF) == 0)
                         {
-                            _radioBtn.IsChecked = (((lVal & 0xFF00) >> 8) == 2);
+                            _radioBtn.IsChecked = (((lstatus & 0xFF00) >> 8) == 2);
                             
                         }
                         else
@@ -354,14 +350,14 @@ namespace SystemUsage
                             _host.ShowErrInfoUI(_pluginID);
                         }
 
-                        cline_stream.Close();
+                        client_stream.Close();
                     }
                 }
                 _host.StopLoadingAnimation(_pluginID);
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
@@ -370,37 +366,34 @@ namespace SystemUsage
 
         private async void InitialComBoxStatus()
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             try
             {
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != 1 )
+                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, 0) != 1 )
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        cline_stream =
+                        client_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect(3000);
+                        client_stream.Connect(3000);
 
-                        int intput = 0;
-                        intput = 519;
-                        long lVal = 0;
+                        int input = 519;
 
                         long lstatus = await Task.Run(() => {
-                            IPCMethods.SendCommandByNamedPipe(cline_stream, 9, intput);
+                            IPCMethods.SendCommandByNamedPipe(client_stream, 9, input);
 
-                            cline_stream.WaitForPipeDrain();
+                            client_stream.WaitForPipeDrain();
 
                             byte[] buffer = new byte[5 + sizeof(Int64)];
-                            cline_stream.Read(buffer, 0, buffer.Length);
+                            client_stream.Read(buffer, 0, buffer.Length);
 
                             return BitConverter.ToInt64(buffer, 5);
                         });
-                        lVal = lstatus;
-                        if ((lVal & 0xFF) == 0)
+                        if ((lstatus & 0xFF) == 0)
                         {
-                            SetComboSelectIndex(lVal);
+                            SetComboSelectIndex(lstatus);
                             
                         }
                         else
@@ -409,7 +402,7 @@ namespace SystemUsage
                             _host.ShowErrInfoUI(_pluginID);
                         }
 
-                        cline_stream.Close();
+                        client_stream.Close();
                     }
                 }
 
@@ -417,7 +410,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 _host.SetErrInfo(_pluginID, _host.GetStringByKey("MUI_RadioControlError"));
                 _host.ShowErrInfoUI(_pluginID);
@@ -426,35 +419,34 @@ namespace SystemUsage
         }
         private async void GetFanStatus()
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             try
             {
                 int nError = 0;
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != 1)
+                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, 0) != 1)
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        cline_stream =
+                        client_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect(3000);
+                        client_stream.Connect(3000);
 
-                        int intput = 0;
-                        intput = 7;
-                        Task<long> resutlTask = Task.Run(()=> {
-                            IPCMethods.SendCommandByNamedPipe(cline_stream, 9, intput);
+                        int input = 7;
+                        Task<long> resultTask = Task.Run(()=> {
+                            IPCMethods.SendCommandByNamedPipe(client_stream, 9, input);
 
-                            cline_stream.WaitForPipeDrain();
+                            client_stream.WaitForPipeDrain();
 
                             byte[] buffer = new byte[5 + sizeof(Int64)];
-                            cline_stream.Read(buffer, 0, buffer.Length);
+                            client_stream.Read(buffer, 0, buffer.Length);
 
                             return BitConverter.ToInt64(buffer, 5);
                             }
                         );
 
-                        Task t = Task.WhenAll(resutlTask);
+                        Task t = Task.WhenAll(resultTask);
                         try
                         {
                             t.Wait();
@@ -477,8 +469,7 @@ namespace SystemUsage
                         else if ( t.Status == TaskStatus.Faulted)
                             Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "Init GetFanStatus result: " + nError.ToString());
 
-                        long lstatus = 0;
-                        lstatus = await resutlTask;
+                        long lstatus = await resultTask;
                         Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "output result: " + lstatus.ToString());
                         if ((lstatus & 0xFF) == 0)
                         {
@@ -500,7 +491,7 @@ namespace SystemUsage
                             _host.ShowErrInfoUI(_pluginID);
                         }
 
-                        cline_stream.Close();
+                        client_stream.Close();
                         
                     }
                 }
@@ -508,42 +499,41 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
         }
         private async void GetFanStatus_1()
         {
-            System.IO.Pipes.NamedPipeClientStream cline_stream = null;
+            System.IO.Pipes.NamedPipeClientStream client_stream = null;
             try
             {
                 int nError = 0;
                 _host.HideErrInfoUI(_pluginID);
                 _host.StartLoadingAnimation(_pluginID);
-                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALU_PLATFORM, 0) != 1)
+                if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, REG_VALUE_PLATFORM, 0) != 1)
                 {
                     if (TsDotNetLib.Registry.CheckLM(QUICKACCESS_REG_PATH, SystemUsage_REG_VALUE, 0) == 1)
                     {
-                        cline_stream =
+                        client_stream =
                             new System.IO.Pipes.NamedPipeClientStream( ".", "treadstone_qa_service", System.IO.Pipes.PipeDirection.InOut);
-                        cline_stream.Connect(3000);
+                        client_stream.Connect(3000);
 
-                        int intput = 0;
-                        intput = 7;
-                        Task<long> resutlTask = Task.Run(()=> {
-                            IPCMethods.SendCommandByNamedPipe(cline_stream, 9, intput);
+                        int input = 7;
+                        Task<long> resultTask = Task.Run(()=> {
+                            IPCMethods.SendCommandByNamedPipe(client_stream, 9, input);
 
-                            cline_stream.WaitForPipeDrain();
+                            client_stream.WaitForPipeDrain();
 
                             byte[] buffer = new byte[5 + sizeof(Int64)];
-                            cline_stream.Read(buffer, 0, buffer.Length);
+                            client_stream.Read(buffer, 0, buffer.Length);
 
                             return BitConverter.ToInt64(buffer, 5);
                             }
                         );
 
-                        Task t = Task.WhenAll(resutlTask);
+                        Task t = Task.WhenAll(resultTask);
                         try
                         {
                             t.Wait();
@@ -566,8 +556,7 @@ namespace SystemUsage
                         else if ( t.Status == TaskStatus.Faulted)
                             Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "Init GetFanStatus result: " + nError.ToString());
 
-                        long lstatus = 0;
-                        lstatus = await resutlTask;
+                        long lstatus = await resultTask;
                         Log.LogWrite(_host.Log, LogType.FILE, MethodInfo.GetCurrentMethod().Name, "output result: " + lstatus.ToString());
                         if ((lstatus & 0xFF) == 0)
                         {
@@ -589,7 +578,7 @@ namespace SystemUsage
                             _host.ShowErrInfoUI(_pluginID);
                         }
 
-                        cline_stream.Close();
+                        client_stream.Close();
                         
                     }
                 }
@@ -597,7 +586,7 @@ namespace SystemUsage
             }
             catch (System.Exception ec)
             {
-                cline_stream?.Close();
+                client_stream?.Close();
                 _host.StopLoadingAnimation(_pluginID);
                 Log.LogWrite(_host.Log, LogType.ERROR, MethodInfo.GetCurrentMethod().Name, "An error occurred: " + ec.Message);
             }
