@@ -126,18 +126,18 @@ namespace SwitchLock
                 int subcmd = cb.IsChecked == true ? 0x01 : 0x03;
                 bool result = await Task.Run(() =>
                 {
-                    Mutex sync_thread = null;
+                    Mutex sync_mutex = null;
 
-                    if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out sync_thread))
+                    if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out sync_mutex))
                     {
                         Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "Cannot open mutex.(ID:cRAod)");
                         return false;
                     }
 
-                    if (!sync_thread.WaitOne(30000))
+                    if (!sync_mutex.WaitOne(30000))
                     {
                         Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "Waiting for mutex timeout expired.(ID:cRAod)");
-                        sync_thread.Dispose();
+                        sync_mutex.Dispose();
                         return false;
                     }
 
@@ -161,8 +161,8 @@ namespace SwitchLock
                     finally
                     {
                         pipe.Close();
-                        sync_thread.ReleaseMutex();
-                        sync_thread.Dispose();
+                        sync_mutex.ReleaseMutex();
+                        sync_mutex.Dispose();
                     }
                 });
 
@@ -255,19 +255,19 @@ namespace SwitchLock
             {
                 GetStateResult result = new GetStateResult();
 
-                Mutex sync_thread = null;
+                Mutex sync_mutex = null;
 
-                if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out sync_thread))
+                if (!Mutex.TryOpenExisting("SwitchLock_sync_9MaLRy2G", out sync_mutex))
                 {
                     Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "Cannot open mutex.(ID:P10Zz)");
                     result.IsSuccess = false;
                     return result;
                 }
 
-                if (!sync_thread.WaitOne(30000))
+                if (!sync_mutex.WaitOne(30000))
                 {
                     Log.LogWrite(_host.Log, LogType.FileAndEvent, MethodBase.GetCurrentMethod().Name, "Waiting for mutex timeout expired.(ID:P10Zz)");
-                    sync_thread.Dispose();
+                    sync_mutex.Dispose();
                     result.IsSuccess = false;
                     return result;
                 }
@@ -276,7 +276,7 @@ namespace SwitchLock
                 try
                 {
                     pipe.Connect(3000);
-                    IPCMethods.SendCommandByNamedPipe(pipe, QAS_DRV_CFG_GUID, (int)0x04);
+                    IPCMethods.SendCommandByNamedPipe(pipe, QAS_DRV_CFG_GUID, 0x04);
                     pipe.WaitForPipeDrain();
                     byte[] buff = new byte[19];
 
@@ -292,8 +292,8 @@ namespace SwitchLock
                 finally
                 {
                     pipe.Close();
-                    sync_thread.ReleaseMutex();
-                    sync_thread.Dispose();
+                    sync_mutex.ReleaseMutex();
+                    sync_mutex.Dispose();
                 }
                 return result;
             });
