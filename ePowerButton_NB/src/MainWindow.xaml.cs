@@ -13,7 +13,7 @@ namespace ePowerButton_NB
 {
     public partial class MainWindow : Window
     {
-        private const int WM_SHOW_POWER_BUTTON = 32769;
+        internal const int WM_SHOW_POWER_BUTTON = 32769;
         private readonly bool isLaunch;
         private Log log = new Log(Path.Combine(Path.GetTempPath(), "ePowerButton_NB.log"), "ePowerButton_NB");
 

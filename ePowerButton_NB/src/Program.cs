@@ -65,7 +65,7 @@ namespace ePowerButton_NB
                 {
                     if (args.Length <= 0)
                     {
-                        SendMessage(handle, 32769, 0, 0);
+                        SendMessage(handle, ePowerButton_NB.MainWindow.WM_SHOW_POWER_BUTTON, 0, 0);
                         return;
                     }
                     else
