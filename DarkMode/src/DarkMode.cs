@@ -59,13 +59,13 @@ namespace DarkMode
             information_border = new DarkModeInformation();
             _host.SetPluginCustomUI(_pluginID, information_border);
             string information_text = _host.GetStringByKey("MUI_Dark_Mode_Content1");
-            int a = information_text.IndexOf("[");
-            int b = information_text.IndexOf("]");
+            int openBracket = information_text.IndexOf("[");
+            int closeBracket = information_text.IndexOf("]");
 
             // 提取前、中、后的文本
-            Run beforeRun = new Run(information_text.Substring(0, a + 1));
-            Run middleRun = new Run(information_text.Substring(a + 1, b - a - 1));
-            Run afterRun = new Run(information_text.Substring(b));
+            Run beforeRun = new Run(information_text.Substring(0, openBracket + 1));
+            Run middleRun = new Run(information_text.Substring(openBracket + 1, closeBracket - openBracket - 1));
+            Run afterRun = new Run(information_text.Substring(closeBracket));
             Hyperlink hyperlink = new Hyperlink(middleRun) { NavigateUri = new Uri("ms-settings:colors") };
             hyperlink.RequestNavigate += RequestNavigateHandler;
             information_border.textblock_darkmode.Inlines.Clear();
